@@ -1,0 +1,70 @@
+using System;
+using System.Threading.Tasks;
+using Windows.Foundation;
+using Windows.Devices.Enumeration;
+
+namespace SynoZa
+{
+    class Pairing
+    {
+        private void CustomOnPairingRequested(DeviceInformationCustomPairing sender, DevicePairingRequestedEventArgs args)
+        {
+            System.Console.WriteLine("Accept pairing");
+            switch (args.PairingKind)
+            {
+                case DevicePairingKinds.ConfirmOnly:
+                    // Windows itself will pop the confirmation dialog as part of "consent" pairing.  
+                    args.Accept();
+                    break;
+                case DevicePairingKinds.ProvidePin:
+                    // We provide the PIN here and Windows verifies if the PINs match.
+                    var deferral = args.GetDeferral();
+                    // Fixed PIN supplied for every ProvidePin request; Windows rejects pairing if
+                    // the reader expects another.
+                    string pin = "130277";
+                    
+                    if (!string.IsNullOrEmpty(pin))
+                    {
+                        args.Accept(pin);
+                    }
+
+                    deferral.Complete();
+                    break;
+                // DisplayPin, ConfirmPinMatch and ProvidePasswordCredential are requested but not
+                // answered here, so pairing of those kinds is left unaccepted.
+                default:
+                    break;
+            }
+        }
+
+        public async Task<bool> PairDevice(DeviceInformation dev)
+        {
+                // Device Information value of paired device
+                DeviceInformationCustomPairing CustomPairing = dev.Pairing.Custom;
+                // Device Pairing Kinds supported by Windows.
+                DevicePairingKinds PairKinds = DevicePairingKinds.ProvidePin | DevicePairingKinds.ConfirmOnly | DevicePairingKinds.DisplayPin | DevicePairingKinds.ConfirmPinMatch | DevicePairingKinds.ProvidePasswordCredential;
+
+                // A handler to customize the pairing
+                CustomPairing.PairingRequested += CustomOnPairingRequested;
+
+                try
+                {
+                    
+                    // Protection level None lets Windows pick the pairing security; the result
+                    // status is not checked, so only an exception reports failure.
+                    var pairing = await CustomPairing.PairAsync(PairKinds, DevicePairingProtectionLevel.None);
+                    
+                    // The handler is detached only on the success path; after an exception it
+                    // stays subscribed to this device's pairing object.
+                    CustomPairing.PairingRequested -= CustomOnPairingRequested;
+                    }
+                    catch (System.Exception e)
+                {
+                    return false;
+                }
+
+                return true;
+
+        }
+    }
+}

@@ -271,6 +271,32 @@ namespace SynoZa
         }
 
         /// <summary>
+        /// Arrête l'observateur courant et libère une attente de WaitForEnumerationBLECompleted.
+        /// </summary>
+        private void StopBleDeviceWatcher()
+        {
+            DeviceWatcher watcher = deviceWatcher;
+            if (watcher != null)
+            {
+                try { watcher.Stop(); }
+                catch (InvalidOperationException) { /* observateur deja arrete */ }
+            }
+            WaitForEnumerationCompleted.Set();
+        }
+
+        /// <summary>
+        /// Appelé quand l'énumération est terminée : libère WaitForEnumerationBLECompleted.
+        /// </summary>
+        private void DeviceWatcher_EnumerationCompleted(DeviceWatcher sender, Object e)
+        {
+            if (sender == deviceWatcher)
+            {
+                Console.WriteLine("DeviceWatcher_EnumerationCompleted.");
+                WaitForEnumerationCompleted.Set();
+            }
+        }
+
+        /// <summary>
         /// Not locked: it only signals the event, and the sender check drops a Stopped event from
         /// an older watcher.
         /// </summary>

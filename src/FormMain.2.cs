@@ -7,8 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Forms;
-using Windows.ApplicationModel.Core;
-using Windows.Data.Json;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
@@ -16,8 +14,6 @@ using Windows.Foundation;
 using Windows.Foundation.Metadata;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Windows.UI.Core;
-using Windows.UI.ViewManagement;
 
 namespace SynoZa
 {
@@ -257,6 +253,14 @@ namespace SynoZa
 
         private void SetRadioButtonCheck(RadioButton radioButton, bool value)
         {
+            if (radioButton == null) { return; }
+            if (radioButton.InvokeRequired)
+            {
+                Action action = () => { SetRadioButtonCheck(radioButton, value); };
+                radioButton.BeginInvoke(action);
+                return;
+            }
+            radioButton.Checked = value;
         }
 
         private void ReaderMgmtInit()
@@ -352,82 +356,6 @@ namespace SynoZa
             Console.WriteLine("ReaderMgmtProcess exit");
         }
 
-        private async Task<bool> ConnectAsync(DeviceInformation cible, int generation)
-        {
-            bool Abandon()
-            {
-                TraceLog.Ligne("Connexion " + generation.ToString() + " ecartee : appareil remplace");
-                return false;
-            }
-            try
-            {
-                // la session ne bascule qu'en une fois connectée : la session d'avant reste
-                // valable si l'appareil demandé n'est pas joignable
-                bool ok = await reader.Connect(cible);
-                if (!ok)
-                    return false;
-                if (ConnexionAAbandonner(generation))
-                    return Abandon();
-                // demande du paramétrage optimisé débit (ThroughputOptimized) ; la requête
-                // reste vivante jusqu'à la fin de cette session
-                string statut = DemanderDebitMaximal(reader.readerConnection.bluetoothLEDevice);
-                TraceLog.Ligne("Connexion etablie, session " + generation.ToString() + " (demande debit maximal : " + statut + ")");
-                // lectures initiales du lecteur hors du thread appelant
-                await Task.Run(() =>
-                {
-                    if (ConnexionAAbandonner(generation))
-                        return;
-                    string reading = null;
-                    int readings = 0;
-                    // Four synchronous reads with indexes 0 to 3, then the settings; these run on
-                    // the thread pool so the caller's thread is not blocked.
-                    reader.DGB_ProcessDefer_syncRead(readings, ref reading);
-                    reader.DGB_ProcessDefer_syncRead(++readings, ref reading);
-                    reader.DGB_ProcessDefer_syncRead(++readings, ref reading);
-                    reader.DGB_ProcessDefer_syncRead(++readings, ref reading);
-                    reader.ReadSettings();
-                });
-                if (ConnexionAAbandonner(generation))
-                    return Abandon();
-                string[] inputBytes = reader.readerConnection.GetMgnRepos();
-                // Settings are sent to the bridge only when at least 3 fields are present: field 0
-                // and field 2 are used, and field 3 is optional (passed as null if missing).
-                if (inputBytes.Length >= 3)
-                {
-                    TraceLog.Ligne("Reglages lus : Mgn=" + inputBytes[0] + " Repos=" + inputBytes[2] + " Timeout=" + (inputBytes.Length >= 4 ? inputBytes[3] : "?"));
-                    Func<string, byte[]> hex = s =>
-                    {
-                        // Hex string to bytes, two characters per byte; an odd trailing character
-                        // is ignored, so "0A1B" gives {0x0A, 0x1B}.
-                        var b = new byte[s.Length / 2];
-                        for (int k = 0; k < b.Length; k++)
-                            b[k] = Convert.ToByte(s.Substring(2 * k, 2), 16);
-                        return b;
-                    };
-                    try
-                    {
-                        if (dllDriver != null)
-                            dllDriver.DriverSetParams(hex(inputBytes[0]), hex(inputBytes[2]), inputBytes.Length >= 4 ? hex(inputBytes[3]) : null);
-                    }
-                    catch (Exception ex)
-                    {
-                        Console.WriteLine("[SERV] DriverSetParams failed: " + ex.Message);
-                        TraceLog.Ligne("Injection des reglages : " + ex.Message);
-                    }
-                }
-                // Checked again after the bridge call, because a disconnect or a reader change may
-                // have been requested while settings were being read.
-                if (ConnexionAAbandonner(generation))
-                    return Abandon();
-                return true;
-            }
-            catch (Exception ex)
-            {
-                TemporiserExceptionConnexion(ex, generation);
-                return false;
-            }
-        }
-
         private string DemanderDebitMaximal(BluetoothLEDevice device)
         {
             try
@@ -495,9 +423,9 @@ namespace SynoZa
                     // A slot is re-read only if no accepted notification arrived since this
                     // connection started, or none since the bridge last reported a disconnect.
                     if (rc.DerniereNotifCV < debutConnexion || rc.DerniereNotifCV <= DllDriver.DernierDeconnecteUtc)
-                        okCV = await RelirePresence(rc.CV_data_it, "CV", cv: true, generation);
+                        okCV = await SinitPresenceConfirme(rc.CV_data_it, "CV", cv: true, generation);
                     if (rc.DerniereNotifCPS < debutConnexion || rc.DerniereNotifCPS <= DllDriver.DernierDeconnecteUtc)
-                        okCPS = await RelirePresence(rc.CPS_data_it, "CPS", cv: false, generation);
+                        okCPS = await SinitPresenceConfirme(rc.CPS_data_it, "CPS", cv: false, generation);
                     if (!okCV || !okCPS)
                     {
                         ReparerPont("presence refusee par le pont");
@@ -602,7 +530,7 @@ namespace SynoZa
                 // session has not been released.
                 connecte = BLUConnectionState == ConnectionState.CONNECTED && Volatile.Read(ref GenerationLiberee) != Volatile.Read(ref GenerationSession);
                 // Generation captured under the lock; if a newer session starts before the
-                // re-announcement, RelirePresence drops its data.
+                // re-announcement, SinitPresenceConfirme drops its data.
                 generationRelecture = Volatile.Read(ref GenerationSession);
                 dllDriver.DriverSetConnectionState(connecte);
                 TraceLog.Ligne("Pont ConDrv : reinitialisation " + (ouvert ? "OK" : "ECHEC")
@@ -619,8 +547,8 @@ namespace SynoZa
                         ReaderConnection rc = reader.readerConnection;
                         if (rc == null)
                             return;
-                        await RelirePresence(rc.CV_data_it, "CV", true, generationRelecture);
-                        await RelirePresence(rc.CPS_data_it, "CPS", false, generationRelecture);
+                        await SinitPresenceConfirme(rc.CV_data_it, "CV", true, generationRelecture);
+                        await SinitPresenceConfirme(rc.CPS_data_it, "CPS", false, generationRelecture);
                     }
                     catch (Exception e) { TraceLog.Ligne("Re-annonce des presences : " + e.Message); }
                 });

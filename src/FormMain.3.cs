@@ -15,7 +15,6 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
-using Windows.Networking.Proximity;
 using Windows.Security.Cryptography;
 using Microsoft.Win32;
 using SynoZa.Properties;
@@ -819,10 +818,26 @@ namespace SynoZa
 
         private void SetLabelText(Label label, string value)
         {
+            if (label == null) { return; }
+            if (label.InvokeRequired)
+            {
+                Action action = () => { SetLabelText(label, value); };
+                label.BeginInvoke(action);
+                return;
+            }
+            label.Text = value;
         }
 
         private void SetButtonEnable(Button button, bool value)
         {
+            if (button == null) { return; }
+            if (button.InvokeRequired)
+            {
+                Action action = () => { SetButtonEnable(button, value); };
+                button.BeginInvoke(action);
+                return;
+            }
+            button.Enabled = value;
         }
 
         private void SetContextMenuStripEnable(ContextMenuStrip menu, ToolStripMenuItem item, bool value)

@@ -297,7 +297,7 @@ namespace SynoZa
                                                             characteristic.ValueChanged += (sender, args) =>
                                                                 {
                                                                 if (!ConnexionAAbandonner(generationAbonnement))
-                                                                    BatteryLevelStatus_ValueChanged(sender, args);
+                                                                    OnBatteryLevelStatusChanged(generationAbonnement, args);
                                                                 };
                                                             }
                                                         }

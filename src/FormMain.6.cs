@@ -5,12 +5,9 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.BluetoothLE;
-using Windows.Devices.Bluetooth.Rfcomm;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
-using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
 
 namespace SynoZa

@@ -18,7 +18,6 @@ using Windows.Foundation;
 using Windows.Storage.Streams;
 
 
-using SynoZa.BLUPacket;
 
 namespace SynoZa
 {
@@ -578,10 +577,10 @@ namespace SynoZa
                 // impossible de recuperer le numero de serie
                 return;
             }
-            Console.WriteLine("https://www.vendor-updates.example/fichiers/dsc-blu/maj.php?hw=" + reader.readerInformation.VersionHardware + "&fw=" + $"{reader.readerInformation.VersionFirmware}" + "&sw=" + $"{reader.readerInformation.VersionSoftware}" + "&sn=" + $"{reader.readerInformation.NumeroSerie}");
+            Console.WriteLine(Properties.Settings.Default.AdresseServeurMaj + "/maj.php?hw=" + reader.readerInformation.VersionHardware + "&fw=" + $"{reader.readerInformation.VersionFirmware}" + "&sw=" + $"{reader.readerInformation.VersionSoftware}" + "&sn=" + $"{reader.readerInformation.NumeroSerie}");
             try
             {
-                var streamTask = await httpClient.GetStreamAsync("https://www.vendor-updates.example/fichiers/dsc-blu/maj.php?hw=" + reader.readerInformation.VersionHardware + "&fw=" + $"{reader.readerInformation.VersionFirmware}" + "&sw=" + $"{reader.readerInformation.VersionSoftware}" + "&sn=" + $"{reader.readerInformation.NumeroSerie}");
+                var streamTask = await httpClient.GetStreamAsync(Properties.Settings.Default.AdresseServeurMaj + "/maj.php?hw=" + reader.readerInformation.VersionHardware + "&fw=" + $"{reader.readerInformation.VersionFirmware}" + "&sw=" + $"{reader.readerInformation.VersionSoftware}" + "&sn=" + $"{reader.readerInformation.NumeroSerie}");
                 Byte[] data = new Byte[1024];
                 streamTask.Read(data, 0, 1024);
                 string sData = System.Text.Encoding.Default.GetString(data);
@@ -605,7 +604,7 @@ namespace SynoZa
                     {
                         if (MessageBox.Show("Une mise à jour est disponible, voulez-vous mettre à jour votre lecteur ?", "Mise à jour du lecteur", MessageBoxButtons.YesNo) == DialogResult.Yes)
                         {
-                            string strUpdateUrl = "https://www.vendor-updates.example/fichiers/dsc-blu" + repositories.Url;
+                            string strUpdateUrl = Properties.Settings.Default.AdresseServeurMaj + repositories.Url;
                             FormUpdate formUpdate = new FormUpdate(strUpdateUrl, reader.readerConnection.OTA_ctrl, reader.readerConnection.OTA_data);
                             this.BeginInvoke(new Action(() => { formUpdate.Show(); }));
                             Console.WriteLine(strUpdateUrl);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using System.Windows.Forms;

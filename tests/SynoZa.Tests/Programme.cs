@@ -79,7 +79,11 @@ namespace SynoZa.Tests
             {
                 try
                 {
+                    // Mono ne sert le contexte de synchronisation Windows Forms qu'au premier
+                    // thread d'IHM du processus : chaque lancement a le sien, posté à sa fenêtre.
+                    WindowsFormsSynchronizationContext.AutoInstall = false;
                     p.Form = new FormMain();
+                    SynchronizationContext.SetSynchronizationContext(new ContexteFenetre(p.Form));
                     p.EtatInitialCoche = p.Controle<RadioButton>("radioButton_Initializing").Checked;
                     p.Form.Shown += (s, e) => pret.Set();
                     Application.Run(p.Form);
@@ -203,6 +207,23 @@ namespace SynoZa.Tests
         public static void Evenement(string ligne)
         {
             Neighbourhood.Apply(ligne);
+        }
+
+        private sealed class ContexteFenetre : SynchronizationContext
+        {
+            private readonly Control fenetre;
+
+            public ContexteFenetre(Control fenetre)
+            {
+                this.fenetre = fenetre;
+                IntPtr handle = fenetre.Handle;
+            }
+
+            public override void Post(SendOrPostCallback d, object state) { fenetre.BeginInvoke(d, state); }
+
+            public override void Send(SendOrPostCallback d, object state) { fenetre.Invoke(d, state); }
+
+            public override SynchronizationContext CreateCopy() { return this; }
         }
 
         public void Dispose()

@@ -35,11 +35,6 @@ namespace Stubs.Ble
             }
         }
 
-        public static IReadOnlyList<SimReader> Readers
-        {
-            get { lock (Sync) { Start(); return readers.ToArray(); } }
-        }
-
         // Replaces the current readers with those of the file.
         public static void Load(string path)
         {
@@ -50,17 +45,6 @@ namespace Stubs.Ble
                 readers.Clear();
                 readers.AddRange(list);
             }
-        }
-
-        public static void Clear()
-        {
-            lock (Sync) { Start(); readers.Clear(); }
-        }
-
-        public static void Add(SimReader r)
-        {
-            if (r == null) throw new ArgumentNullException(nameof(r));
-            lock (Sync) { Start(); readers.Add(r); }
         }
 
         // By id, else by name; null when none.

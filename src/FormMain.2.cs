@@ -33,8 +33,7 @@ namespace SynoZa
                 case ConnectionState.AIRPLANE_MODE:
                     try
                     {
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_no_connect;
-                        notifyIcon_GALDALIN.Text = "Bluetooth off";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_no_connect, "Bluetooth off");
                     }
                     catch { }
                     SetRadioButtonCheck(radioButton_AirPlaneMode, true);
@@ -49,8 +48,7 @@ namespace SynoZa
                 case ConnectionState.CONNECTED:
                     try
                     {
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_green;
-                        notifyIcon_GALDALIN.Text = "Connecté";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_green, "Connecté");
                     }
                     catch { }
                     SetRadioButtonCheck(radioButton_AirPlaneMode, false);
@@ -97,8 +95,7 @@ namespace SynoZa
                 case ConnectionState.CONNECTING:
                     try
                     {
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_orange;
-                        notifyIcon_GALDALIN.Text = "Connection en cours";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_orange, "Connection en cours");
                     }
                     catch { }
                     SetRadioButtonCheck(radioButton_AirPlaneMode, false);
@@ -115,8 +112,7 @@ namespace SynoZa
                 case ConnectionState.NOT_CONNECTED:
                     try
                     {
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_grey;
-                        notifyIcon_GALDALIN.Text = "Non connecté";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_grey, "Non connecté");
                     }
                     catch { }
                     SetRadioButtonCheck(radioButton_AirPlaneMode, false);
@@ -145,8 +141,7 @@ namespace SynoZa
                 case ConnectionState.INIT:
                     try
                     {
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_grey;
-                        notifyIcon_GALDALIN.Text = "Initialisation";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_grey, "Initialisation");
                     }
                     catch { }
                     SetRadioButtonCheck(radioButton_AirPlaneMode, false);
@@ -159,7 +154,7 @@ namespace SynoZa
                 case ConnectionState.SEARCHING:
                     try
                     {
-                        notifyIcon_GALDALIN.Text = "Recherche en cours";
+                        SetNotifyIcon(null, "Recherche en cours");
                     }
                     catch { }
                     SetRadioButtonCheck(radioButton_AirPlaneMode, false);
@@ -190,8 +185,7 @@ namespace SynoZa
                 case ConnectionState.CLOSING:
                     try
                     {
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_grey;
-                        notifyIcon_GALDALIN.Text = "Fermeture en cours";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_grey, "Fermeture en cours");
                     }
                     catch { }
                     break;
@@ -206,7 +200,7 @@ namespace SynoZa
             SetContextMenuStripEnable(contextMenuStrip_GALDALIN, verifierLesMisesÀJourToolStripMenuItem, false);
             try
             {
-                notifyIcon_GALDALIN.Text = "Recherche en cours";
+                SetNotifyIcon(null, "Recherche en cours");
             }
             catch { }
             NotifyIconResume();
@@ -230,21 +224,17 @@ namespace SynoZa
                 switch (e)
                 {
                     case ConnectionState.CONNECTED:
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_green;
-                        notifyIcon_GALDALIN.Text = "Connecté";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_green, "Connecté");
                         MettreAJourInfobulleUsb();
                         break;
                     case ConnectionState.CONNECTING:
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_orange;
-                        notifyIcon_GALDALIN.Text = "Connection en cours";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_orange, "Connection en cours");
                         break;
                     case ConnectionState.AIRPLANE_MODE:
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_no_connect;
-                        notifyIcon_GALDALIN.Text = "Bluetooth off";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_no_connect, "Bluetooth off");
                         break;
                     default:
-                        notifyIcon_GALDALIN.Icon = SynoZa.Properties.Resources.GALDALIN_icon_grey;
-                        notifyIcon_GALDALIN.Text = "Non connecté";
+                        SetNotifyIcon(SynoZa.Properties.Resources.GALDALIN_icon_grey, "Non connecté");
                         break;
                 }
             }

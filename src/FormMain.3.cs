@@ -252,6 +252,11 @@ namespace SynoZa
         {
             try
             {
+                if (this.InvokeRequired)
+                {
+                    this.BeginInvoke((MethodInvoker)MettreAJourInfobulleUsb);
+                    return;
+                }
                 // The tooltip is only rewritten while connected.
                 if (BLUConnectionState != ConnectionState.CONNECTED) { return; }
 
@@ -826,6 +831,20 @@ namespace SynoZa
                 return;
             }
             label.Text = value;
+        }
+
+        // L'icône de notification n'est modifiée que sur le thread de la fenêtre ;
+        // null laisse l'icône ou le texte inchangé.
+        private void SetNotifyIcon(System.Drawing.Icon icon, string text)
+        {
+            if (this.InvokeRequired)
+            {
+                Action action = () => { SetNotifyIcon(icon, text); };
+                this.BeginInvoke(action);
+                return;
+            }
+            if (icon != null) { notifyIcon_GALDALIN.Icon = icon; }
+            if (text != null) { notifyIcon_GALDALIN.Text = text; }
         }
 
         private void SetButtonEnable(Button button, bool value)

@@ -643,7 +643,7 @@ namespace SynoZa
                     }
                     else
                     {
-                        notifyIcon_GALDALIN.ShowBalloonTip(1000, NomAffichage.Service, "Une mise à jour est disponible", ToolTipIcon.None);
+                        this.BeginInvoke((MethodInvoker)(() => { notifyIcon_GALDALIN.ShowBalloonTip(1000, NomAffichage.Service, "Une mise à jour est disponible", ToolTipIcon.None); }));
                     }
                 }
                 else
@@ -738,19 +738,19 @@ namespace SynoZa
                             switch (iProcessCount)
                             {
                                 case 0:
-                                    notifyIcon_GALDALIN.Icon = (Icon)Properties.Resources.GALDALIN_icon_black_0;
+                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_0, null);
                                     break;
                                 case 1:
-                                    notifyIcon_GALDALIN.Icon = (Icon)Properties.Resources.GALDALIN_icon_black_25;
+                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_25, null);
                                     break;
                                 case 2:
-                                    notifyIcon_GALDALIN.Icon = (Icon)Properties.Resources.GALDALIN_icon_black_50;
+                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_50, null);
                                     break;
                                 case 3:
-                                    notifyIcon_GALDALIN.Icon = (Icon)Properties.Resources.GALDALIN_icon_black_75;
+                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_75, null);
                                     break;
                                 case 4:
-                                    notifyIcon_GALDALIN.Icon = (Icon)Properties.Resources.GALDALIN_icon_black_100;
+                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_100, null);
                                     break;
                                 default:
                                     break;

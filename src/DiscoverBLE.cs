@@ -51,18 +51,21 @@ namespace SynoZa
         }
         /// <summary>
         /// Blocks the calling thread until the enumeration-completed signal arrives; it has no
-        /// timeout. The returned collection is the live list, which watcher events can still change
-        /// afterwards.
+        /// timeout. The returned collection is a copy taken under the lock, so watcher events
+        /// that still arrive afterwards do not change it.
         /// </summary>
         public ObservableCollection<DeviceInformation> WaitForEnumerationBLECompleted()
         {
             WaitForEnumerationCompleted.WaitOne();
 
-            foreach (DeviceInformation s in KnownDevices)
+            lock (this)
             {
-                Console.WriteLine(String.Format("Found {0}{1}", s.Id, s.Name));
+                foreach (DeviceInformation s in KnownDevices)
+                {
+                    Console.WriteLine(String.Format("Found {0}{1}", s.Id, s.Name));
+                }
+                return new ObservableCollection<DeviceInformation>(KnownDevices);
             }
-            return KnownDevices;
         }
         /// <summary>
         /// cancel is never reset, so after an abort this instance never starts a watcher again.

@@ -87,7 +87,7 @@ namespace SynoZa
                     {
                         // Runs on its own background thread because Wait blocks; a failure only
                         // writes to the console and never affects the connection state.
-                        try { ProcessRepositoriesAsync(new HttpClient(), false).Wait(); }
+                        try { using (HttpClient httpClient = new HttpClient()) { ProcessRepositoriesAsync(httpClient, false).Wait(); } }
                         catch (Exception ex) { Console.WriteLine("[MAJ] verification : " + ex.Message); }
                     })
                     { IsBackground = true }.Start();
@@ -431,7 +431,7 @@ namespace SynoZa
             {
                 var r = await it.ReadValueAsync(BluetoothCacheMode.Uncached);
                 if (r.Status != GattCommunicationStatus.Success || ConnexionAAbandonner(generation))
-                    return cv;
+                    return true;
                 DataReader sdr = DataReader.FromBuffer(r.Value);
                 // The first byte is read and not used; the 9 following bytes are the slot payload
                 // pushed to the bridge.
@@ -444,7 +444,7 @@ namespace SynoZa
             catch (Exception e)
             {
                 TraceLog.Ligne("Lecture de repos " + nom + " : " + e.Message);
-                return !cv;
+                return true;
             }
         }
 

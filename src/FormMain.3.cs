@@ -697,6 +697,7 @@ namespace SynoZa
                         {
                             FormDeviceFound dev_found = new FormDeviceFound(paired_devices[0]);
                             dlg_result = dev_found.ShowDialog();
+                            dev_found.Dispose();
 
                             if (dlg_result == DialogResult.OK)
                             {
@@ -715,6 +716,7 @@ namespace SynoZa
                         FormChooseDevice frm_choose_device = new FormChooseDevice(paired_devices);
                         dlg_result = frm_choose_device.ShowDialog();
                         device_selected = frm_choose_device.selected_device;
+                        frm_choose_device.Dispose();
 
                         if (dlg_result == DialogResult.OK)
                         {
@@ -757,6 +759,7 @@ namespace SynoZa
                         {
                             FormDeviceFound dev_found = new FormDeviceFound(all_devices[0]);
                             dlg_result = dev_found.ShowDialog();
+                            dev_found.Dispose();
                             device_selected = all_devices[0];
                         }
                         else
@@ -764,6 +767,7 @@ namespace SynoZa
                             FormChooseDevice frm_choose_device = new FormChooseDevice(all_devices);
                             dlg_result = frm_choose_device.ShowDialog();
                             device_selected = frm_choose_device.selected_device;
+                            frm_choose_device.Dispose();
                         }
 
                         if (dlg_result == DialogResult.OK && device_selected != null)
@@ -947,7 +951,7 @@ namespace SynoZa
 
                         if (pos >= 0)
                         {
-                            string s_val = s.Substring(pos + 14, s.IndexOf(",") - 15);
+                            string s_val = s.Substring(pos + 14, s.IndexOf(",") - (pos + 15));
                             this.Msg_erreur = s_val;
 
                             s = s.Substring(s.IndexOf(",") + 1);

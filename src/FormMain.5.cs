@@ -454,10 +454,13 @@ namespace SynoZa
                                                     {
                                                     Console.Write(" Indicate");
                                                     // Tried separately from Notify, so a characteristic
-                                                    // that offers only Indicate is still subscribed.
+                                                    // that offers only Indicate is still subscribed. The
+                                                    // handler is detached first, so one that Notify
+                                                    // attached is not attached twice.
                                                     var result1 = (await reader.readerConnection.CV_data_rx.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate));
                                                     if (result1 == GattCommunicationStatus.Success)
                                                         {
+                                                        reader.readerConnection.CV_data_rx.ValueChanged -= CV_data_rx_ValueChanged;
                                                         reader.readerConnection.CV_data_rx.ValueChanged += CV_data_rx_ValueChanged;
                                                         ComSubscriptions++;
                                                         }
@@ -493,6 +496,7 @@ namespace SynoZa
                                                     var result1 = (await reader.readerConnection.CV_data_it.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate));
                                                     if (result1 == GattCommunicationStatus.Success)
                                                         {
+                                                        reader.readerConnection.CV_data_it.ValueChanged -= CV_data_it_ValueChanged;
                                                         reader.readerConnection.CV_data_it.ValueChanged += CV_data_it_ValueChanged;
                                                         ComSubscriptions++;
                                                         }
@@ -547,6 +551,7 @@ namespace SynoZa
                                                     var result1 = (await reader.readerConnection.CPS_data_rx.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate));
                                                     if (result1 == GattCommunicationStatus.Success)
                                                         {
+                                                        reader.readerConnection.CPS_data_rx.ValueChanged -= CPS_data_rx_ValueChanged;
                                                         reader.readerConnection.CPS_data_rx.ValueChanged += CPS_data_rx_ValueChanged;
                                                         ComSubscriptions++;
                                                         }
@@ -582,6 +587,7 @@ namespace SynoZa
                                                     var result1 = (await reader.readerConnection.CPS_data_it.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate));
                                                     if (result1 == GattCommunicationStatus.Success)
                                                         {
+                                                        reader.readerConnection.CPS_data_it.ValueChanged -= CPS_data_it_ValueChanged;
                                                         reader.readerConnection.CPS_data_it.ValueChanged += CPS_data_it_ValueChanged;
                                                         ComSubscriptions++;
                                                         }
@@ -619,6 +625,7 @@ namespace SynoZa
                                                     var result1 = (await reader.readerConnection.QRC_data_rx.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate));
                                                     if (result1 == GattCommunicationStatus.Success)
                                                         {
+                                                        reader.readerConnection.QRC_data_rx.ValueChanged -= QRC_data_rx_ValueChanged;
                                                         reader.readerConnection.QRC_data_rx.ValueChanged += QRC_data_rx_ValueChanged;
                                                         ComSubscriptions++;
                                                         }

@@ -117,7 +117,9 @@ namespace SynoZa
             // here.
             try
             {
-                await gattCharacteristic.WriteValueAsync(comande.AsBuffer());
+                GattCommunicationStatus statut = await gattCharacteristic.WriteValueAsync(comande.AsBuffer());
+                if (statut != GattCommunicationStatus.Success)
+                    TraceLog.Ligne("APDU CPS non emise (" + statut + ")");
             }
             catch (Exception ex)
             {
@@ -138,7 +140,9 @@ namespace SynoZa
             }
             try
             {
-                await gattCharacteristic.WriteValueAsync(comande.AsBuffer());
+                GattCommunicationStatus statut = await gattCharacteristic.WriteValueAsync(comande.AsBuffer());
+                if (statut != GattCommunicationStatus.Success)
+                    TraceLog.Ligne("APDU CV non emise (" + statut + ")");
             }
             catch (Exception ex)
             {

@@ -489,8 +489,11 @@ namespace SynoZa
         {
             if (BLUConnectionState == ConnectionState.CONNECTED)
             {
-                HttpClient httpClient = new HttpClient();
-                ProcessRepositoriesAsync(httpClient, true).Wait();
+                using (HttpClient httpClient = new HttpClient())
+                {
+                    try { ProcessRepositoriesAsync(httpClient, true).Wait(); }
+                    catch (Exception ex) { Console.WriteLine("[MAJ] verification : " + ex.Message); }
+                }
             }
             SetContextMenuStripEnable(contextMenuStrip_GALDALIN, rechercherToolStripMenuItem, !RechercheEnCours);
             SetContextMenuStripEnable(contextMenuStrip_GALDALIN, deconnecterToolStripMenuItem, true);
@@ -580,12 +583,13 @@ namespace SynoZa
             Console.WriteLine(Properties.Settings.Default.AdresseServeurMaj + "/maj.php?hw=" + reader.readerInformation.VersionHardware + "&fw=" + $"{reader.readerInformation.VersionFirmware}" + "&sw=" + $"{reader.readerInformation.VersionSoftware}" + "&sn=" + $"{reader.readerInformation.NumeroSerie}");
             try
             {
-                var streamTask = await httpClient.GetStreamAsync(Properties.Settings.Default.AdresseServeurMaj + "/maj.php?hw=" + reader.readerInformation.VersionHardware + "&fw=" + $"{reader.readerInformation.VersionFirmware}" + "&sw=" + $"{reader.readerInformation.VersionSoftware}" + "&sn=" + $"{reader.readerInformation.NumeroSerie}");
-                Byte[] data = new Byte[1024];
-                streamTask.Read(data, 0, 1024);
-                string sData = System.Text.Encoding.Default.GetString(data);
-                // Get repositories
-                repositories = new UpdatePropertyNameAttribute(sData);
+                using (var streamTask = await httpClient.GetStreamAsync(Properties.Settings.Default.AdresseServeurMaj + "/maj.php?hw=" + reader.readerInformation.VersionHardware + "&fw=" + $"{reader.readerInformation.VersionFirmware}" + "&sw=" + $"{reader.readerInformation.VersionSoftware}" + "&sn=" + $"{reader.readerInformation.NumeroSerie}"))
+                using (var data = new System.IO.StreamReader(streamTask, System.Text.Encoding.Default))
+                {
+                    string sData = data.ReadToEnd();
+                    // Get repositories
+                    repositories = new UpdatePropertyNameAttribute(sData);
+                }
                 bSuccess = true;
             }
             catch (Exception e)

@@ -50,17 +50,22 @@ namespace SynoZa
                 try
                 {
                     
-                    // Protection level None lets Windows pick the pairing security; the result
-                    // status is not checked, so only an exception reports failure.
+                    // Protection level None lets Windows pick the pairing security; a status
+                    // other than Paired or AlreadyPaired, or an exception, reports failure.
                     var pairing = await CustomPairing.PairAsync(PairKinds, DevicePairingProtectionLevel.None);
-                    
-                    // The handler is detached only on the success path; after an exception it
-                    // stays subscribed to this device's pairing object.
-                    CustomPairing.PairingRequested -= CustomOnPairingRequested;
+                    if (pairing.Status != DevicePairingResultStatus.Paired && pairing.Status != DevicePairingResultStatus.AlreadyPaired)
+                    {
+                        return false;
+                    }
                     }
                     catch (System.Exception e)
                 {
                     return false;
+                }
+                finally
+                {
+                    // The handler is detached on every path, exceptions included.
+                    CustomPairing.PairingRequested -= CustomOnPairingRequested;
                 }
 
                 return true;

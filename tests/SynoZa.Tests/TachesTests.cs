@@ -1,6 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Stubs.Ble;
 using Stubs.Update;
@@ -107,6 +112,16 @@ namespace SynoZa.Tests
             using (Programme p = Programme.Lancer())
             {
                 Assert.True(p.AttendreEtat(Etat.NOT_CONNECTED));
+                // Le lecteur attend un autre code : l'appairage refusé est signalé, sans connexion
+                Neighbourhood.Get(Programme.Id1).Pin = "000000";
+                p.Cliquer("button_Rechecher");
+                Programme.Repondre("Rechercher", "Aucun lecteur appairé", DialogResult.Yes);
+                Dans(Fenetre<FormDeviceFound>(), f => Bouton(f, "OK").PerformClick());
+                Programme.Repondre("Rechercher", "L'appairage du lecteur", DialogResult.OK);
+                Assert.True(Programme.Attendre(() => p.Controle<Button>("button_Rechecher").Enabled));
+                Assert.Equal(Etat.NOT_CONNECTED, p.Etat);
+
+                Neighbourhood.Get(Programme.Id1).Pin = "130277";
                 p.Cliquer("rechercherToolStripMenuItem");
                 Programme.Repondre("Rechercher", "Aucun lecteur appairé", DialogResult.Yes);
                 Dans(Fenetre<FormDeviceFound>(), f => Bouton(f, "OK").PerformClick());
@@ -283,6 +298,35 @@ namespace SynoZa.Tests
                 p.Cliquer("button_VerifierMAJ");
                 Programme.Repondre("Mise à jour du lecteur", "Serveur inaccessible.", DialogResult.OK);
                 Programme.Repondre("Mise à jour du lecteur", "Impossible de vérifier la mise à jour", DialogResult.OK);
+
+                // Réponse reçue en plusieurs morceaux : elle est lue en entier
+                using (HttpClient client = new HttpClient(new ReponseParMorceaux(
+                    "{\"code_erreur\":0,\"msg_erreur\":\"\",\"maj\":\"true\",\"url\":\"\\/firmware\\/2-1.60.bin\"}")))
+                {
+                    Task verification = Task.Run(() => ((Task)p.Appeler("ProcessRepositoriesAsync", client, true)).Wait());
+                    Programme.Repondre("Mise à jour du lecteur", "Une mise à jour est disponible", DialogResult.No);
+                    Assert.True(verification.Wait(20000));
+                }
+            }
+        }
+
+        /// <summary>Serveur dont la réponse arrive par morceaux de 16 octets.</summary>
+        private sealed class ReponseParMorceaux : HttpMessageHandler
+        {
+            private readonly string corps;
+
+            public ReponseParMorceaux(string corps) { this.corps = corps; }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage requete, CancellationToken annulation)
+            {
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new Morceaux(Encoding.UTF8.GetBytes(corps))) });
+            }
+
+            private sealed class Morceaux : MemoryStream
+            {
+                public Morceaux(byte[] octets) : base(octets) { }
+
+                public override int Read(byte[] tampon, int debut, int nombre) { return base.Read(tampon, debut, Math.Min(nombre, 16)); }
             }
         }
 

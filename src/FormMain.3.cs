@@ -690,14 +690,13 @@ namespace SynoZa
                         {
                             // Any answer other than No, including closing the box, continues the
                             // search.
-                            poursuivre = MessageBox.Show("Lecteur en cours d'utilisation, Rechercher un autre lecteur ?",
-                                "Rechercher", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.No;
+                            poursuivre = AfficherDialogue(() => MessageBox.Show("Lecteur en cours d'utilisation, Rechercher un autre lecteur ?",
+                                "Rechercher", MessageBoxButtons.YesNo, MessageBoxIcon.Question)) != DialogResult.No;
                         }
                         else
                         {
                             FormDeviceFound dev_found = new FormDeviceFound(paired_devices[0]);
-                            dlg_result = dev_found.ShowDialog();
-                            dev_found.Dispose();
+                            dlg_result = AfficherDialogue(dev_found);
 
                             if (dlg_result == DialogResult.OK)
                             {
@@ -705,8 +704,8 @@ namespace SynoZa
                             }
                             else
                             {
-                                poursuivre = MessageBox.Show("Poursuivre la recherche ?",
-                                    "Rechercher", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.No;
+                                poursuivre = AfficherDialogue(() => MessageBox.Show("Poursuivre la recherche ?",
+                                    "Rechercher", MessageBoxButtons.YesNo, MessageBoxIcon.Question)) != DialogResult.No;
                             }
                         }
                     }
@@ -714,9 +713,8 @@ namespace SynoZa
                     {
 
                         FormChooseDevice frm_choose_device = new FormChooseDevice(paired_devices);
-                        dlg_result = frm_choose_device.ShowDialog();
+                        dlg_result = AfficherDialogue(frm_choose_device);
                         device_selected = frm_choose_device.selected_device;
-                        frm_choose_device.Dispose();
 
                         if (dlg_result == DialogResult.OK)
                         {
@@ -724,8 +722,8 @@ namespace SynoZa
                         }
                         else
                         {
-                            poursuivre = MessageBox.Show("Poursuivre la recherche ?",
-                                 "Rechercher", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.No;
+                            poursuivre = AfficherDialogue(() => MessageBox.Show("Poursuivre la recherche ?",
+                                 "Rechercher", MessageBoxButtons.YesNo, MessageBoxIcon.Question)) != DialogResult.No;
                         }
 
                     }
@@ -733,8 +731,8 @@ namespace SynoZa
                 else
                 {
 
-                    poursuivre = MessageBox.Show("Aucun lecteur appairé, continuer la recherche ?",
-                       "Rechercher", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.No;
+                    poursuivre = AfficherDialogue(() => MessageBox.Show("Aucun lecteur appairé, continuer la recherche ?",
+                       "Rechercher", MessageBoxButtons.YesNo, MessageBoxIcon.Question)) != DialogResult.No;
                 }
 
                 if (poursuivre)
@@ -758,16 +756,14 @@ namespace SynoZa
                         if (all_devices.Count == 1)
                         {
                             FormDeviceFound dev_found = new FormDeviceFound(all_devices[0]);
-                            dlg_result = dev_found.ShowDialog();
-                            dev_found.Dispose();
+                            dlg_result = AfficherDialogue(dev_found);
                             device_selected = all_devices[0];
                         }
                         else
                         {
                             FormChooseDevice frm_choose_device = new FormChooseDevice(all_devices);
-                            dlg_result = frm_choose_device.ShowDialog();
+                            dlg_result = AfficherDialogue(frm_choose_device);
                             device_selected = frm_choose_device.selected_device;
-                            frm_choose_device.Dispose();
                         }
 
                         if (dlg_result == DialogResult.OK && device_selected != null)
@@ -789,15 +785,15 @@ namespace SynoZa
                             }
                             else
                             {
-                                MessageBox.Show("L'appairage du lecteur " + device_selected.Name + " a echoue." + Environment.NewLine +
+                                AfficherDialogue(() => MessageBox.Show("L'appairage du lecteur " + device_selected.Name + " a echoue." + Environment.NewLine +
                                     "Rapprochez le lecteur, verifiez qu'il est allume, puis relancez la recherche.",
-                                    "Rechercher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                    "Rechercher", MessageBoxButtons.OK, MessageBoxIcon.Warning));
                             }
                         }
                     }
                     else
                     {
-                        MessageBox.Show("Aucun lecteur détecté", "Rechercher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        AfficherDialogue(() => MessageBox.Show("Aucun lecteur détecté", "Rechercher", MessageBoxButtons.OK, MessageBoxIcon.Warning));
                     }
                 }
 
@@ -849,6 +845,20 @@ namespace SynoZa
             }
             if (icon != null) { notifyIcon_GALDALIN.Icon = icon; }
             if (text != null) { notifyIcon_GALDALIN.Text = text; }
+        }
+
+        // Les boîtes de dialogue des threads de travail s'ouvrent sur le thread de la fenêtre,
+        // comme la fenêtre de recherche : sous Mono, deux threads qui peignent en même temps
+        // corrompent libgdiplus.
+        private DialogResult AfficherDialogue(Func<DialogResult> dialogue)
+        {
+            return this.InvokeRequired ? (DialogResult)this.Invoke(dialogue) : dialogue();
+        }
+
+        // Fenêtre modale affichée sur le thread de la fenêtre, puis libérée.
+        private DialogResult AfficherDialogue(Form dialogue)
+        {
+            return AfficherDialogue(() => { using (dialogue) { return dialogue.ShowDialog(); } });
         }
 
         private void SetButtonEnable(Button button, bool value)

@@ -596,7 +596,7 @@ namespace SynoZa
             {
                 if (displayMessage)
                 {
-                    MessageBox.Show("Serveur inaccessible.\n" + $"{e.Message}", "Mise à jour du lecteur", MessageBoxButtons.OK);
+                    AfficherDialogue(() => MessageBox.Show("Serveur inaccessible.\n" + $"{e.Message}", "Mise à jour du lecteur", MessageBoxButtons.OK));
                 }
             }
             if (bSuccess)
@@ -606,7 +606,7 @@ namespace SynoZa
                 {
                     if (displayMessage)
                     {
-                        if (MessageBox.Show("Une mise à jour est disponible, voulez-vous mettre à jour votre lecteur ?", "Mise à jour du lecteur", MessageBoxButtons.YesNo) == DialogResult.Yes)
+                        if (AfficherDialogue(() => MessageBox.Show("Une mise à jour est disponible, voulez-vous mettre à jour votre lecteur ?", "Mise à jour du lecteur", MessageBoxButtons.YesNo)) == DialogResult.Yes)
                         {
                             string strUpdateUrl = Properties.Settings.Default.AdresseServeurMaj + repositories.Url;
                             FormUpdate formUpdate = new FormUpdate(strUpdateUrl, reader.readerConnection.OTA_ctrl, reader.readerConnection.OTA_data);
@@ -627,12 +627,12 @@ namespace SynoZa
                             bool bNeedsReconnect = false;
                             if (bResult == true)
                             {
-                                MessageBox.Show("Mise à jour réussie", "Mise à jour du lecteur", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                                AfficherDialogue(() => MessageBox.Show("Mise à jour réussie", "Mise à jour du lecteur", MessageBoxButtons.OK, MessageBoxIcon.Asterisk));
                                 bNeedsReconnect = true;
                             }
                             else
                             {
-                                MessageBox.Show("Mise à jour échouée", "Mise à jour du lecteur", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                                AfficherDialogue(() => MessageBox.Show("Mise à jour échouée", "Mise à jour du lecteur", MessageBoxButtons.OK, MessageBoxIcon.Exclamation));
                             }
                             // Reconnecter : apres une MAJ reussie, le lecteur redemarre ;
                             // il faut donc declencher explicitement une reconnexion.
@@ -654,7 +654,7 @@ namespace SynoZa
                 {
                     if (displayMessage)
                     {
-                        MessageBox.Show("Le lecteur est à jour", "Mise à jour du lecteur", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                        AfficherDialogue(() => MessageBox.Show("Le lecteur est à jour", "Mise à jour du lecteur", MessageBoxButtons.OK, MessageBoxIcon.Asterisk));
                     }
                 }
             }
@@ -662,7 +662,7 @@ namespace SynoZa
             {
                 if (displayMessage)
                 {
-                    MessageBox.Show("Impossible de vérifier la mise à jour", "Mise à jour du lecteur", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    AfficherDialogue(() => MessageBox.Show("Impossible de vérifier la mise à jour", "Mise à jour du lecteur", MessageBoxButtons.OK, MessageBoxIcon.Hand));
                 }
             }
         }

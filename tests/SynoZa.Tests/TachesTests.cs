@@ -24,6 +24,8 @@ namespace SynoZa.Tests
             Programme.Memoriser(Programme.Id1, mode);
             Programme p = Programme.Lancer();
             Assert.True(p.AttendreEtat(Etat.CONNECTED, 30000), "lecteur memorise non connecte");
+            // Les boutons sont réactivés après l'état, sur le thread de la fenêtre
+            Assert.True(Programme.Attendre(() => p.Controle<Button>("button_VerifierMAJ").Enabled));
             return p;
         }
 

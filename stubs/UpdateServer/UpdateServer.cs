@@ -5,7 +5,7 @@
 //
 //   GET <any prefix>/maj.php?hw=<hw>&fw=<fw>&sw=<sw>&sn=<sn>
 //       {"code_erreur":0,"msg_erreur":"","maj":"true","url":"\/firmware\/2-1.60.bin"}
-//       The compact form that UpdatePropertyNameAttribute (FormMain.3.cs) scans: keys in this
+//       The compact form that UpdatePropertyNameAttribute (FormMain.ModeUsbRecherche.cs) scans: keys in this
 //       order, maj "true" or "false", url relative ("\/" as in the real server's JSON; the program
 //       removes the backslashes and appends the url to its base address).
 //       maj is "true" when the folder holds an image for the hardware major of hw (its leading

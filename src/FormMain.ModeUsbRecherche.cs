@@ -896,7 +896,7 @@ namespace SynoZa
        /// empty input gives Code_erreur = -1. Any key that is missing keeps its default: 0, empty,
        /// false, empty.
        /// </summary>
-       public class UpdatePropertyNameAttribute
+       public class ReponseMaj
        {
             public int Code_erreur
             {
@@ -914,7 +914,7 @@ namespace SynoZa
             {
                 get; set;
             }
-            public UpdatePropertyNameAttribute(string str)
+            public ReponseMaj(string str)
             {
                 Code_erreur = 0;
                 Msg_erreur = "";

@@ -25,7 +25,7 @@ namespace SynoZa
         /// entre-temps. Retourne false seulement si le pont refuse la valeur ; en cas de
         /// succes, met a jour DerniereNotifCPS/CV.
         /// </summary>
-        private async Task<bool> SinitPresenceConfirme(GattCharacteristic caracteristique, string nom, bool cv, int generation)
+        private async Task<bool> RelirePresenceConfirmee(GattCharacteristic caracteristique, string nom, bool cv, int generation)
         {
             if (caracteristique == null)
             {
@@ -99,7 +99,7 @@ namespace SynoZa
         /// <summary>
         /// Emet la commande APDU vers le lecteur sur la caracteristique CPS.
         /// </summary>
-        public async void SinitAPDU(byte[] buffer, int length)
+        public async void EmettreAPDU_CPS(byte[] buffer, int length)
         {
             // Copies exactly length bytes; a length larger than buffer makes Array.Copy throw
             // before anything is sent.
@@ -127,11 +127,11 @@ namespace SynoZa
             }
         }
 
-        public async void SinitAPDU_CV(byte[] buffer, int length)
+        public async void EmettreAPDU_CV(byte[] buffer, int length)
         {
             byte[] comande = new byte[length];
             Array.Copy(buffer, comande, length);
-            // Same sequence as SinitAPDU but on the CV slot's reassembly and characteristic.
+            // Same sequence as EmettreAPDU_CPS but on the CV slot's reassembly and characteristic.
             reader.ReassemblageCV.CommandeEmise();
             GattCharacteristic gattCharacteristic = reader.readerConnection.CV_data_tx;
             if(gattCharacteristic == null)

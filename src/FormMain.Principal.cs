@@ -271,12 +271,12 @@ namespace SynoZa
         // Commande CCID reçue du pilote : émise vers le lecteur
         private void cb_RecvCV(byte[] buffer, int size)
         {
-            SinitAPDU_CV(buffer, size);
+            EmettreAPDU_CV(buffer, size);
         }
 
         private void cb_RecvCPS(byte[] buffer, int size)
         {
-            SinitAPDU(buffer, size);
+            EmettreAPDU_CPS(buffer, size);
         }
 
         // Réponse CCID du lecteur, éventuellement en plusieurs paquets

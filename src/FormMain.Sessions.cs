@@ -87,7 +87,7 @@ namespace SynoZa
                     {
                         // Runs on its own background thread because Wait blocks; a failure only
                         // writes to the console and never affects the connection state.
-                        try { using (HttpClient httpClient = new HttpClient()) { ProcessRepositoriesAsync(httpClient, false).Wait(); } }
+                        try { using (HttpClient httpClient = new HttpClient()) { VerifierMiseAJourAsync(httpClient, false).Wait(); } }
                         catch (Exception ex) { Console.WriteLine("[MAJ] verification : " + ex.Message); }
                     })
                     { IsBackground = true }.Start();
@@ -413,9 +413,9 @@ namespace SynoZa
                     // A slot is re-read only if no accepted notification arrived since this
                     // connection started, or none since the bridge last reported a disconnect.
                     if (rc.DerniereNotifCV < debutConnexion || rc.DerniereNotifCV <= DllDriver.DernierDeconnecteUtc)
-                        okCV = await SinitPresenceConfirme(rc.CV_data_it, "CV", cv: true, generation);
+                        okCV = await RelirePresenceConfirmee(rc.CV_data_it, "CV", cv: true, generation);
                     if (rc.DerniereNotifCPS < debutConnexion || rc.DerniereNotifCPS <= DllDriver.DernierDeconnecteUtc)
-                        okCPS = await SinitPresenceConfirme(rc.CPS_data_it, "CPS", cv: false, generation);
+                        okCPS = await RelirePresenceConfirmee(rc.CPS_data_it, "CPS", cv: false, generation);
                     if (!okCV || !okCPS)
                     {
                         ReparerPont("presence refusee par le pont");
@@ -520,7 +520,7 @@ namespace SynoZa
                 // session has not been released.
                 connecte = BLUConnectionState == ConnectionState.CONNECTED && Volatile.Read(ref GenerationLiberee) != Volatile.Read(ref GenerationSession);
                 // Generation captured under the lock; if a newer session starts before the
-                // re-announcement, SinitPresenceConfirme drops its data.
+                // re-announcement, RelirePresenceConfirmee drops its data.
                 generationRelecture = Volatile.Read(ref GenerationSession);
                 dllDriver.DriverSetConnectionState(connecte);
                 TraceLog.Ligne("Pont ConDrv : reinitialisation " + (ouvert ? "OK" : "ECHEC")
@@ -537,8 +537,8 @@ namespace SynoZa
                         ReaderConnection rc = reader.readerConnection;
                         if (rc == null)
                             return;
-                        await SinitPresenceConfirme(rc.CV_data_it, "CV", true, generationRelecture);
-                        await SinitPresenceConfirme(rc.CPS_data_it, "CPS", false, generationRelecture);
+                        await RelirePresenceConfirmee(rc.CV_data_it, "CV", true, generationRelecture);
+                        await RelirePresenceConfirmee(rc.CPS_data_it, "CPS", false, generationRelecture);
                     }
                     catch (Exception e) { TraceLog.Ligne("Re-annonce des presences : " + e.Message); }
                 });

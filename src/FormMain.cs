@@ -491,7 +491,7 @@ namespace SynoZa
             {
                 using (HttpClient httpClient = new HttpClient())
                 {
-                    try { ProcessRepositoriesAsync(httpClient, true).Wait(); }
+                    try { VerifierMiseAJourAsync(httpClient, true).Wait(); }
                     catch (Exception ex) { Console.WriteLine("[MAJ] verification : " + ex.Message); }
                 }
             }
@@ -556,10 +556,10 @@ namespace SynoZa
             }
             ReaderMgmtResume();
         }
-        private async Task ProcessRepositoriesAsync(HttpClient httpClient, bool displayMessage)
+        private async Task VerifierMiseAJourAsync(HttpClient httpClient, bool displayMessage)
         {
             bool bSuccess = false;
-            UpdatePropertyNameAttribute repositories = null;
+            ReponseMaj reponse = null;
             if (string.IsNullOrEmpty(reader.readerInformation.VersionHardware))
             {
                 // impossible de recuperer la version hardware
@@ -587,8 +587,8 @@ namespace SynoZa
                 using (var data = new System.IO.StreamReader(streamTask, System.Text.Encoding.Default))
                 {
                     string sData = data.ReadToEnd();
-                    // Get repositories
-                    repositories = new UpdatePropertyNameAttribute(sData);
+                    // Parse the reply
+                    reponse = new ReponseMaj(sData);
                 }
                 bSuccess = true;
             }
@@ -602,13 +602,13 @@ namespace SynoZa
             if (bSuccess)
             {
                 //Display
-                if (repositories.Maj)
+                if (reponse.Maj)
                 {
                     if (displayMessage)
                     {
                         if (AfficherDialogue(() => MessageBox.Show("Une mise à jour est disponible, voulez-vous mettre à jour votre lecteur ?", "Mise à jour du lecteur", MessageBoxButtons.YesNo)) == DialogResult.Yes)
                         {
-                            string strUpdateUrl = Properties.Settings.Default.AdresseServeurMaj + repositories.Url;
+                            string strUpdateUrl = Properties.Settings.Default.AdresseServeurMaj + reponse.Url;
                             FormUpdate formUpdate = new FormUpdate(strUpdateUrl, reader.readerConnection.OTA_ctrl, reader.readerConnection.OTA_data);
                             this.BeginInvoke(new Action(() => { formUpdate.Show(); }));
                             Console.WriteLine(strUpdateUrl);

@@ -1,11 +1,11 @@
 // UpdateServer.cs - stand-in for the reader's firmware update server (the vendor's maj.php and
-// the firmware images beside it), which SynoZa asks in FormMain.ProcessRepositoriesAsync. It
+// the firmware images beside it), which SynoZa asks in FormMain.VerifierMiseAJourAsync. It
 // answers on 127.0.0.1 only, from a folder of firmware images, so that an update check runs on a
 // machine without that server.
 //
 //   GET <any prefix>/maj.php?hw=<hw>&fw=<fw>&sw=<sw>&sn=<sn>
 //       {"code_erreur":0,"msg_erreur":"","maj":"true","url":"\/firmware\/2-1.60.bin"}
-//       The compact form that UpdatePropertyNameAttribute (FormMain.ModeUsbRecherche.cs) scans: keys in this
+//       The compact form that ReponseMaj (FormMain.ModeUsbRecherche.cs) scans: keys in this
 //       order, maj "true" or "false", url relative ("\/" as in the real server's JSON; the program
 //       removes the backslashes and appends the url to its base address).
 //       maj is "true" when the folder holds an image for the hardware major of hw (its leading

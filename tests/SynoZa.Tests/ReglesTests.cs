@@ -137,14 +137,14 @@ namespace SynoZa.Tests
         [Fact]
         public void Reponse_du_serveur_de_mise_a_jour_lue()
         {
-            var oui = new FormMain.UpdatePropertyNameAttribute("{\"code_erreur\":0,\"msg_erreur\":\"\",\"maj\":\"true\",\"url\":\"\\/firmware\\/2-1.60.bin\"}");
+            var oui = new FormMain.ReponseMaj("{\"code_erreur\":0,\"msg_erreur\":\"\",\"maj\":\"true\",\"url\":\"\\/firmware\\/2-1.60.bin\"}");
             Assert.Equal(0, oui.Code_erreur);
             Assert.True(oui.Maj);
             Assert.Equal("/firmware/2-1.60.bin", oui.Url);
-            var non = new FormMain.UpdatePropertyNameAttribute("{\"code_erreur\":0,\"msg_erreur\":\"\",\"maj\":\"false\",\"url\":\"\"}");
+            var non = new FormMain.ReponseMaj("{\"code_erreur\":0,\"msg_erreur\":\"\",\"maj\":\"false\",\"url\":\"\"}");
             Assert.False(non.Maj);
-            Assert.Equal(-1, new FormMain.UpdatePropertyNameAttribute("").Code_erreur);
-            Assert.Equal(-1, new FormMain.UpdatePropertyNameAttribute(null).Code_erreur);
+            Assert.Equal(-1, new FormMain.ReponseMaj("").Code_erreur);
+            Assert.Equal(-1, new FormMain.ReponseMaj(null).Code_erreur);
         }
 
         [Fact]

@@ -305,7 +305,7 @@ namespace SynoZa.Tests
                 using (HttpClient client = new HttpClient(new ReponseParMorceaux(
                     "{\"code_erreur\":0,\"msg_erreur\":\"\",\"maj\":\"true\",\"url\":\"\\/firmware\\/2-1.60.bin\"}")))
                 {
-                    Task verification = Task.Run(() => ((Task)p.Appeler("ProcessRepositoriesAsync", client, true)).Wait());
+                    Task verification = Task.Run(() => ((Task)p.Appeler("VerifierMiseAJourAsync", client, true)).Wait());
                     Programme.Repondre("Mise à jour du lecteur", "Une mise à jour est disponible", DialogResult.No);
                     Assert.True(verification.Wait(20000));
                 }

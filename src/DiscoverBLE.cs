@@ -21,7 +21,7 @@ namespace SynoZa
         private bool cancel;
 
         /// <summary>
-        /// Initializes a new instance of the BluetoothLE scenario class.
+        /// Initializes a new search with empty lists and no watcher.
         /// </summary>
         public Discover()
         {

@@ -161,7 +161,7 @@ namespace SynoZa
             return false;
         }
 
-        /// <summary>Informe la connexion WiFi de la station a la DLL</summary>
+        /// <summary>Informe la DLL de la connexion BLE du lecteur</summary>
         public void DriverSetConnectionState(bool state)
         {
             // The disconnect time is recorded even when Suspendu is set, so

@@ -47,7 +47,7 @@ namespace SynoZa
                     return;
                 }
 
-                // V5 — connexion détectée en plein pilotage logiciel : ce n'est pas une
+                // Connexion détectée en plein pilotage logiciel : ce n'est pas une
                 // reconnexion spontanée, pas de filet ; on s'en remet au pilotage logiciel.
                 if (connecte && ConnexionPiloteeEnCours)
                 {
@@ -109,9 +109,7 @@ namespace SynoZa
             // Guid.ToByteArray stores the first 32-bit field little-endian, so bytes 0 and 1 are
             // its low 16 bits. For 00002a19-0000-1000-8000-00805f9b34fb, bytes[0] = 0x19 and
             // bytes[1] = 0x2A, which gives 0x2A19. The rest of the GUID is not checked.
-            UInt16 shortUuid = (UInt16)(((UInt16)(bytes[1]) << 8) |
-                                                (UInt16)(bytes[0]));
-            return shortUuid;
+            return (UInt16)((bytes[1] << 8) | bytes[0]);
         }
 
         /// <summary>

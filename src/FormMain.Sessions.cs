@@ -435,7 +435,7 @@ namespace SynoZa
                 DataReader sdr = DataReader.FromBuffer(r.Value);
                 // The first byte is read and not used; the 9 following bytes are the slot payload
                 // pushed to the bridge.
-                byte ar = sdr.ReadByte();
+                sdr.ReadByte();
                 byte[] b = new byte[9];
                 sdr.ReadBytes(b);
                 PousserNotifFente(nom, b, cv, generation);

@@ -679,10 +679,7 @@ namespace SynoZa
                 if (_ConnectionState != value)
                 {
                     _ConnectionState = value;
-                    if (this != null)
-                    {
-                        OnConnectionStateChanged(this, value);
-                    }
+                    OnConnectionStateChanged(this, value);
                 }
                 else
                 {
@@ -742,19 +739,19 @@ namespace SynoZa
                             switch (iProcessCount)
                             {
                                 case 0:
-                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_0, null);
+                                    SetNotifyIcon(Properties.Resources.GALDALIN_icon_black_0, null);
                                     break;
                                 case 1:
-                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_25, null);
+                                    SetNotifyIcon(Properties.Resources.GALDALIN_icon_black_25, null);
                                     break;
                                 case 2:
-                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_50, null);
+                                    SetNotifyIcon(Properties.Resources.GALDALIN_icon_black_50, null);
                                     break;
                                 case 3:
-                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_75, null);
+                                    SetNotifyIcon(Properties.Resources.GALDALIN_icon_black_75, null);
                                     break;
                                 case 4:
-                                    SetNotifyIcon((Icon)Properties.Resources.GALDALIN_icon_black_100, null);
+                                    SetNotifyIcon(Properties.Resources.GALDALIN_icon_black_100, null);
                                     break;
                                 default:
                                     break;

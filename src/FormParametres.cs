@@ -249,7 +249,7 @@ namespace SynoZa
             {
                 // 0 disables sleep. The box cannot hold 0, so 0 only comes from the switch being
                 // off.
-                uint delaiVoulu = checkBox_Veille.Checked ? (uint)numericUpDown_Veille.Value : (uint)0;
+                uint delaiVoulu = checkBox_Veille.Checked ? (uint)numericUpDown_Veille.Value : 0;
                 // Null leaves USB switching unchanged on v1 hardware, which has no such setting.
                 bool? basculeVoulue = avecModeUsb ? (bool?)checkBox_ModeUSB.Checked : null;
 

@@ -12,7 +12,7 @@ namespace SynoZa
 	/// <summary>
 	/// Buffer is marshalled as 517 bytes, the same limit as ReassembleurCcid.TailleMaxTrame.
 	/// </summary>
-	public delegate void CallbackDelegate([In, Out, MarshalAs(UnmanagedType.LPArray, SizeConst = 517)]byte[] buffer, int size);
+	public delegate void CallbackDelegate([In, Out, MarshalAs(UnmanagedType.LPArray, SizeConst = ReassembleurCcid.TailleMaxTrame)]byte[] buffer, int size);
 	
 	public class Reader
 	{
